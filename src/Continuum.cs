@@ -489,9 +489,9 @@ namespace Continuum
             if (root == null) { WriteJson(stream, 400, "{\"ok\":false}"); return; }
             string safe = MainForm.SafeFileName(name);
             string full = Path.GetFullPath(Path.Combine(root, safe));
-            // The trailing backslash makes the prefix check compare whole folder names: a root of
-            // C:\In does not match C:\Inbox2\x.
-            string rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            // The trailing directory separator makes the prefix check compare whole folder names: a
+            // root of C:\In does not match C:\Inbox2\x.
+            string rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase) || !File.Exists(full))
             {
                 WriteJson(stream, 404, "{\"ok\":false}");
