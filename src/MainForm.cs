@@ -128,18 +128,12 @@ namespace Continuum
             Controls.Add(qr);
 
             Controls.Add(Caption("Буфер обмена", 110));
-            IconButton copy = new IconButton();
-            copy.Glyph = IconButton.GlyphCopy;
-            copy.Tip = "Копировать";
-            copy.Location = new Point(ClientSize.Width - 52, 104);
-            copy.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            copy.Click += delegate
+            Controls.Add(CornerButton(IconButton.GlyphCopy, "Копировать", 104, delegate
             {
                 if (clip.Input.Text.Length == 0) return;
                 lastPcClip = clip.Input.Text;
                 try { Clipboard.SetText(clip.Input.Text); } catch { }
-            };
-            Controls.Add(copy);
+            }));
             clip.Bounds = new Rectangle(24, 138, ClientSize.Width - 48, 96);
             clip.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             Controls.Add(clip);
@@ -159,17 +153,22 @@ namespace Continuum
             Controls.Add(send);
 
             Controls.Add(Caption("История", 310));
-            IconButton trash = new IconButton();
-            trash.Glyph = IconButton.GlyphTrash;
-            trash.Tip = "Очистить историю";
-            trash.Location = new Point(ClientSize.Width - 52, 304);
-            trash.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            trash.Click += delegate { ClearAll(); };
-            Controls.Add(trash);
+            Controls.Add(CornerButton(IconButton.GlyphTrash, "Очистить историю", 304, delegate { ClearAll(); }));
             history.Bounds = new Rectangle(24, 338, ClientSize.Width - 48, ClientSize.Height - 362);
             history.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             history.DoubleClick += delegate { if (history.SelectedItem != null) OpenUrl(history.SelectedItem.FullPath); };
             Controls.Add(history);
+        }
+
+        IconButton CornerButton(string glyph, string tip, int y, EventHandler click)
+        {
+            IconButton button = new IconButton();
+            button.Glyph = glyph;
+            button.Tip = tip;
+            button.Location = new Point(ClientSize.Width - 52, y);
+            button.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            button.Click += click;
+            return button;
         }
 
         static Label Caption(string text, int y)
@@ -358,8 +357,14 @@ namespace Continuum
 
         public static void OpenUrl(string url)
         {
+            // Mono on Linux does not hand a link or a file to the desktop's opener by itself, so
+            // xdg-open is asked directly when the shell can't start it.
             try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-            catch { }
+            catch
+            {
+                try { Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false }); }
+                catch { }
+            }
         }
 
         public static string FormatCode(string code)
