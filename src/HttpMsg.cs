@@ -64,30 +64,30 @@ namespace Continuum
             }
             if (length <= MemoryLimit)
             {
-                msg.Body = new byte[length];
-                int done = 0;
-                while (done < length)
-                {
-                    int n = stream.Read(msg.Body, done, (int)length - done);
-                    if (n <= 0) throw new EndOfStreamException();
-                    done += n;
-                }
+                MemoryStream body = new MemoryStream((int)length);
+                CopyBody(stream, body, length);
+                msg.Body = body.ToArray();
                 return msg;
             }
             msg.BodyFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "continuum-body-" + Guid.NewGuid().ToString("N"));
             using (FileStream file = new FileStream(msg.BodyFile, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20))
-            {
-                byte[] buffer = new byte[1 << 16];
-                long left = length;
-                while (left > 0)
-                {
-                    int n = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, left));
-                    if (n <= 0) throw new EndOfStreamException();
-                    file.Write(buffer, 0, n);
-                    left -= n;
-                }
-            }
+                CopyBody(stream, file, length);
             return msg;
+        }
+
+        /// <summary>
+        /// Copies exactly length bytes of the request body; a connection that ends first throws.
+        /// </summary>
+        static void CopyBody(Stream stream, Stream dest, long length)
+        {
+            byte[] buffer = new byte[1 << 16];
+            while (length > 0)
+            {
+                int n = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, length));
+                if (n <= 0) throw new EndOfStreamException();
+                dest.Write(buffer, 0, n);
+                length -= n;
+            }
         }
 
         static string ReadLine(Stream stream)
