@@ -102,9 +102,13 @@ namespace Continuum {
       // A free license puts no key in the field; any other license shows its stored key.
       keyInput.Text = license.IsFree ? "" : license.Key;
       keyInput.KeyDown += delegate(object sender, KeyEventArgs e) {
-        if (e.KeyCode == Keys.Return) ApplyKey();
+        // Suppressed, so Enter activates without leaving a line break in the multiline box.
+        if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; ApplyKey(); }
       };
       RoundBox field = new RoundBox(keyInput);
+      // RoundBox makes its box read-only and skips it in tab order; the key field takes typing.
+      keyInput.ReadOnly = false;
+      keyInput.TabStop = true;
       field.Bounds = new Rectangle(24, 494, 396, 42);
       Controls.Add(field);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -91,9 +92,15 @@ namespace Continuum.Tests
             {
                 Plans(form, (plans, footer, pay) =>
                 {
-                    Field<TextBox>(plans, "keyInput").Text = "not-a-key";
-                    Click(plans.Controls.OfType<RoundButton>().Single(b => b.Text == "Активировать"));
+                    // Typed as a user types: a click into the field, keystrokes (xdotool), then Enter.
+                    TextBox key = Field<TextBox>(plans, "keyInput");
+                    Point at = key.PointToScreen(new Point(10, 10));
+                    Application.DoEvents();
+                    Process.Start("xdotool", "mousemove " + at.X + " " + at.Y + " click 1 type not-a-key").WaitForExit();
+                    Process.Start("xdotool", "key Return").WaitForExit();
+                    Pump(() => footer.Text.StartsWith("Ключ"));
                     Assert.Equal("Ключ не подходит или срок действия истёк.", footer.Text);
+                    Assert.Equal("NOT-A-KEY", key.Text);
                     Assert.Equal("Free", form.CurrentLicense.Plan);
                 });
             });
