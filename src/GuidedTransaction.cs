@@ -345,8 +345,8 @@ namespace Continuum {
                 FileName = "http://apphelp.example/OnlineHelp/GuidedTransactions.aspx",
                 UseShellExecute = true
             };
-            var process = new Process { StartInfo = psi };
-            process.Start();
+            using (var process = new Process { StartInfo = psi })
+                process.Start();
         }
     }
 }

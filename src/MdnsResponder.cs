@@ -128,6 +128,14 @@ namespace Continuum
             Log("answer " + HostName + " -> " + ip + " (to " + from + ")");
 
             byte[] reply = BuildResponse(ip, from.Port == 5353);
+            if (from.Port != 5353)
+            {
+                // a legacy unicast query gets its own ID and questions back (RFC 6762 6.7)
+                System.Collections.Generic.List<byte> legacy = new System.Collections.Generic.List<byte>(reply);
+                legacy.InsertRange(12, new ArraySegment<byte>(data, 12, offset - 12));
+                legacy[0] = data[0]; legacy[1] = data[1]; legacy[4] = data[4]; legacy[5] = data[5];
+                reply = legacy.ToArray();
+            }
             // answers to a multicast question go back to the multicast group,
             // unicast questions get a unicast answer (RFC 6762)
             try
@@ -158,7 +166,7 @@ namespace Continuum
             // answer
             foreach (byte b in EncodeName(HostName)) packet.Add(b);
             packet.Add(0); packet.Add(1);       // type A
-            packet.Add(0); packet.Add(1);       // class IN
+            packet.Add(cacheFlush ? (byte)0x80 : (byte)0); packet.Add(1); // class IN, cache-flush bit
             packet.Add(0); packet.Add(0); packet.Add(0); packet.Add(120); // TTL 120s
             packet.Add(0); packet.Add(4);       // rdlength
             byte[] octets = ip.GetAddressBytes();
@@ -180,11 +188,11 @@ namespace Continuum
             return list;
         }
 
-        // DNS name parsing with compression pointers
-        private static string ReadName(byte[] data, int length, ref int offset)
+        // DNS name parsing with compression pointers; the guard counts labels and pointers
+        // across the whole chain, so a pointer loop ends it
+        private static string ReadName(byte[] data, int length, ref int offset, int guard = 0)
         {
             StringBuilder sb = new StringBuilder();
-            int guard = 0;
             while (offset < length)
             {
                 if (guard++ > 64) return null;
@@ -200,7 +208,7 @@ namespace Continuum
                     int ptr = ((len & 0x3F) << 8) | data[offset + 1];
                     offset += 2;
                     int p = ptr;
-                    string rest = ReadName(data, length, ref p);
+                    string rest = ReadName(data, length, ref p, guard);
                     if (rest == null) return null;
                     if (sb.Length > 0) sb.Append('.');
                     sb.Append(rest);

@@ -234,8 +234,8 @@ namespace Continuum {
     void StartDrag(object sender, MouseEventArgs e) {
       if (e.Button != MouseButtons.Left) return;
       dragging = true;
-      // The press point is stored in the coordinates of the label that was grabbed.
-      dragStart = e.Location;
+      // The press point is stored in the form's coordinates, wherever on the label it was grabbed.
+      dragStart = PointToClient(((Control)sender).PointToScreen(e.Location));
     }
 
     void MoveDrag(object sender, MouseEventArgs e) {

@@ -286,7 +286,7 @@ namespace Continuum
     {
         readonly string url;
         /// <summary>
-        /// dragStart is stored in the coordinates of the label that was pressed, not the form.
+        /// dragStart is stored in the form's coordinates, wherever on the label it was pressed.
         /// </summary>
         Point dragStart; bool dragging;
 
@@ -320,7 +320,10 @@ namespace Continuum
             picture.Bounds = new Rectangle(32, 94, 432, 432);
             // The image is rendered at the box's own 432-pixel size, so StretchImage does not
             // rescale it.
-            picture.Image = QrCode.Render(url, 432);
+            Image qrImage = QrCode.Render(url, 432);
+            picture.Image = qrImage;
+            // PictureBox does not dispose its image, so the form does.
+            Disposed += delegate { qrImage.Dispose(); };
 
             var link = new SpoilerLabel ();
             link.Text = url;
@@ -355,7 +358,7 @@ namespace Continuum
             KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) Close(); };
         }
 
-        void StartDrag(object sender, MouseEventArgs e) { if (e.Button != MouseButtons.Left) return; dragging = true; dragStart = e.Location; }
+        void StartDrag(object sender, MouseEventArgs e) { if (e.Button != MouseButtons.Left) return; dragging = true; dragStart = PointToClient(((Control)sender).PointToScreen(e.Location)); }
         /// <summary>
         /// Sets the form's location to the cursor's screen position minus the offset recorded in
         /// StartDrag.

@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -124,11 +126,33 @@ namespace Continuum.Tests
                 using (UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 {
                     udp.Client.ReceiveTimeout = 3000;
+                    // A name whose compression pointer points at itself is dropped without a reply.
+                    byte[] loop = { 0, 1, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0xC0, 12, 0, 1, 0, 1 };
+                    udp.Send(loop, loop.Length, new IPEndPoint(IPAddress.Loopback, 5353));
                     udp.Send(query, query.Length, new IPEndPoint(IPAddress.Loopback, 5353));
                     IPEndPoint from = null;
                     byte[] answer = udp.Receive(ref from);
                     Assert.Equal(0x84, answer[2]);
                     Assert.Equal(NetworkUtil.BestLanIp(), new IPAddress(answer.Skip(answer.Length - 4).ToArray()).ToString());
+                }
+            });
+        }
+
+        [Fact]
+        public void QrDialogFollowsTheCursorWhenDraggedByItsTitle()
+        {
+            WithForm(form =>
+            {
+                using (QrForm qr = new QrForm("http://127.0.0.1:8787/?c=123456", "123456"))
+                {
+                    qr.Show();
+                    Application.DoEvents();
+                    Point start = qr.Location, at = qr.PointToScreen(new Point(100, 40));
+                    void Xdo(string args) { Process.Start("xdotool", args).WaitForExit(); Pump(() => false, 300); }
+                    Xdo("mousemove " + at.X + " " + at.Y + " mousedown 1");
+                    Xdo("mousemove " + (at.X + 50) + " " + (at.Y + 40));
+                    Xdo("mousemove " + (at.X + 100) + " " + (at.Y + 80) + " mouseup 1");
+                    Assert.Equal(new Point(start.X + 100, start.Y + 80), qr.Location);
                 }
             });
         }
