@@ -13,10 +13,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
+using System.Web.Script.Serialization;
 
 namespace Continuum
 {
@@ -307,7 +306,7 @@ namespace Continuum
             lock (state.Gate) { cleared = state.HistoryCleared; }
             List<Dictionary<string, object>> inbox = FileIndex.List(state.InboxDir, "inbox", cleared);
             List<Dictionary<string, object>> outbox = FileIndex.List(state.OutboxDir, "outbox", cleared);
-            System.Web.Script.Serialization.JavaScriptSerializer ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+            JavaScriptSerializer ser = new JavaScriptSerializer();
             // Raised above the serializer's default limit so long clipboard text and two 30-item
             // lists still serialize.
             ser.MaxJsonLength = 8000000;
@@ -339,7 +338,7 @@ namespace Continuum
         private string HelloJson()
         {
             LicenseInfo lic = form.CurrentLicense;
-            System.Web.Script.Serialization.JavaScriptSerializer ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+            JavaScriptSerializer ser = new JavaScriptSerializer();
             Dictionary<string, object> r = new Dictionary<string, object>();
             r["ok"] = true;
             r["pc"] = Environment.MachineName;
@@ -644,7 +643,7 @@ namespace Continuum
             if (string.IsNullOrEmpty(json)) return null;
             try
             {
-                System.Web.Script.Serialization.JavaScriptSerializer ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+                JavaScriptSerializer ser = new JavaScriptSerializer();
                 Dictionary<string, object> d = ser.Deserialize<Dictionary<string, object>>(json);
                 object v;
                 if (d != null && d.TryGetValue(field, out v) && v != null) return v.ToString();
@@ -657,7 +656,7 @@ namespace Continuum
         {
             // Produces a quoted, escaped JSON string literal for splicing into hand-built replies;
             // null becomes "".
-            System.Web.Script.Serialization.JavaScriptSerializer ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+            JavaScriptSerializer ser = new JavaScriptSerializer();
             return ser.Serialize(text ?? "");
         }
 

@@ -8,18 +8,11 @@
  * clicks from double clicks with a timer and a timestamp.
  */
 using System;
-using System.IO.Compression;
-using System.Threading;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using Drawing = System.Drawing;
-using Windows = System.Windows;
 using Forms = System.Windows.Forms;
-using Web = System.Web;
-using MouseButtons = System.Windows.Forms.MouseButtons;
 
 namespace Continuum
 {

@@ -1,5 +1,5 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -131,7 +131,7 @@ namespace Continuum
             if (from.Port != 5353)
             {
                 // a legacy unicast query gets its own ID and questions back (RFC 6762 6.7)
-                System.Collections.Generic.List<byte> legacy = new System.Collections.Generic.List<byte>(reply);
+                List<byte> legacy = new List<byte>(reply);
                 legacy.InsertRange(12, new ArraySegment<byte>(data, 12, offset - 12));
                 legacy[0] = data[0]; legacy[1] = data[1]; legacy[4] = data[4]; legacy[5] = data[5];
                 reply = legacy.ToArray();
@@ -154,7 +154,7 @@ namespace Continuum
 
         private byte[] BuildResponse(IPAddress ip, bool cacheFlush)
         {
-            System.Collections.Generic.List<byte> packet = new System.Collections.Generic.List<byte>(128);
+            List<byte> packet = new List<byte>(128);
             // header
             packet.Add(0); packet.Add(0);       // id
             packet.Add(0x84);                   // response, authoritative
@@ -174,9 +174,9 @@ namespace Continuum
             return packet.ToArray();
         }
 
-        private static System.Collections.Generic.IEnumerable<byte> EncodeName(string name)
+        private static IEnumerable<byte> EncodeName(string name)
         {
-            System.Collections.Generic.List<byte> list = new System.Collections.Generic.List<byte>();
+            List<byte> list = new List<byte>();
             foreach (string label in name.Split('.'))
             {
                 if (label.Length == 0) continue;

@@ -127,13 +127,13 @@ namespace Continuum
             {
                 Directory.CreateDirectory(tmp);
                 if (progress != null) progress("Скачивание ffmpeg…");
-                try { System.Net.ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
+                try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(DownloadUrl);
                 req.Timeout = 30000;
                 req.ReadWriteTimeout = 60000;
                 req.UserAgent = "Continuum";
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
-                using (System.IO.Stream s = resp.GetResponseStream())
+                using (Stream s = resp.GetResponseStream())
                 using (FileStream fs = new FileStream(zip, FileMode.Create, FileAccess.Write, FileShare.None, 1048576))
                 {
                     byte[] buf = new byte[1048576];
