@@ -520,12 +520,12 @@ namespace Continuum
         /// </summary>
         Bitmap Mosaic(string value, Color color, int width, int height)
         {
-            Bitmap small = null, big = null;
+            Bitmap drawn = null, shrunk = null;
             try
             {
                 // 1. Draw the text antialiased into a transparent bitmap, offset by two pixels.
-                small = new Bitmap(width, height, Drawing.Imaging.PixelFormat.Format32bppArgb);
-                using (Graphics g = Graphics.FromImage(small))
+                drawn = new Bitmap(width, height, Drawing.Imaging.PixelFormat.Format32bppArgb);
+                using (Graphics g = Graphics.FromImage(drawn))
                 {
                     g.Clear(Color.Transparent);
                     g.TextRenderingHint = Drawing.Text.TextRenderingHint.AntiAlias;
@@ -540,20 +540,20 @@ namespace Continuum
                 }
                 // 2. Shrink it with bilinear filtering so each cell averages the pixels it covers;
                 //    a cell is a fifth of the height (at least three pixels) on each side.
-                int blockY = Math.Max(3, height / 5);
-                // blockX is a column count, not a pixel size: width divided by the cell side,
-                // which gives roughly square cells. For example, 60×20 gives blockY = 4, 15
-                // columns and 5 rows, so each cell ends up about 4×4 px.
-                int blockX = Math.Max(1, width / blockY);
-                int cellsY = Math.Max(1, height / blockY);
-                big = new Bitmap(blockX, cellsY, Drawing.Imaging.PixelFormat.Format32bppArgb);
-                using (Graphics g = Graphics.FromImage(big))
+                int cellSize = Math.Max(3, height / 5);
+                // cellsX is the width divided by the cell side, which gives roughly square cells.
+                // For example, 60×20 gives cellSize = 4, 15 columns and 5 rows, so each cell ends
+                // up about 4×4 px.
+                int cellsX = Math.Max(1, width / cellSize);
+                int cellsY = Math.Max(1, height / cellSize);
+                shrunk = new Bitmap(cellsX, cellsY, Drawing.Imaging.PixelFormat.Format32bppArgb);
+                using (Graphics g = Graphics.FromImage(shrunk))
                 {
                     g.InterpolationMode = InterpolationMode.HighQualityBilinear;
                     // HighQualityBilinear averages the pixels under each target pixel, so each
                     // cell's colour and alpha reflect how much ink it held.
                     g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                    g.DrawImage(small, new Rectangle(0, 0, blockX, cellsY), 0, 0, width, height, GraphicsUnit.Pixel);
+                    g.DrawImage(drawn, new Rectangle(0, 0, cellsX, cellsY), 0, 0, width, height, GraphicsUnit.Pixel);
                 }
                 // 3. Scale it back up with nearest-neighbour so every cell becomes a solid block.
                 Bitmap mosaic = new Bitmap(width, height, Drawing.Imaging.PixelFormat.Format32bppArgb);
@@ -563,15 +563,15 @@ namespace Continuum
                     // Nearest-neighbour makes each small pixel a uniform block, and the half-pixel
                     // offset keeps the blocks lined up with the cell grid.
                     g.PixelOffsetMode = PixelOffsetMode.Half;
-                    g.DrawImage(big, new Rectangle(0, 0, width, height), 0, 0, blockX, cellsY, GraphicsUnit.Pixel);
+                    g.DrawImage(shrunk, new Rectangle(0, 0, width, height), 0, 0, cellsX, cellsY, GraphicsUnit.Pixel);
                 }
                 return mosaic;
             }
             catch { return null; }
             finally
             {
-                if (small != null) small.Dispose();
-                if (big != null) big.Dispose();
+                if (drawn != null) drawn.Dispose();
+                if (shrunk != null) shrunk.Dispose();
             }
         }
     }
