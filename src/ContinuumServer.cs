@@ -157,8 +157,7 @@ namespace Continuum
             // before its code is checked.
             if (msg.TooLarge)
             {
-                string pl = form.CurrentLicense.Plan;
-                WriteJson(stream, 413, "{\"ok\":false,\"error\":\"Файл больше " + License.LimitShort(pl) + "\"}");
+                WriteJson(stream, 413, "{\"ok\":false,\"error\":\"Файл больше " + License.LimitShort(form.CurrentLicense.Plan) + "\"}");
                 return;
             }
 
@@ -220,11 +219,11 @@ namespace Continuum
             }
             else if (msg.Method == "POST" && path == "/api/ffmpeg")
             {
-                string f;
-                bool fok = Media.EnsureFfmpeg(out f);
-                WriteJson(stream, fok ? 200 : 500, "{\"ok\":" + (fok ? "true" : "false") +
+                string error;
+                bool ok = Media.EnsureFfmpeg(out error);
+                WriteJson(stream, ok ? 200 : 500, "{\"ok\":" + (ok ? "true" : "false") +
                     ",\"available\":" + (Media.Available ? "true" : "false") +
-                    ",\"error\":" + Json(f ?? "") + "}");
+                    ",\"error\":" + Json(error ?? "") + "}");
             }
             else if (msg.Method == "GET" && path == "/api/state")
             {
@@ -240,12 +239,12 @@ namespace Continuum
             }
             else if (msg.Method == "POST" && path == "/api/handoff")
             {
-                string u = JsonField(msg.BodyText(), "text");
+                string link = JsonField(msg.BodyText(), "text");
                 // Empty text is refused with 400; longer text keeps only its first 2000
                 // characters, so a 2500-character link arrives as 2000.
-                if (string.IsNullOrEmpty(u)) { WriteJson(stream, 400, "{\"ok\":false}"); return; }
-                if (u.Length > 2000) u = u.Substring(0, 2000);
-                form.ReceiveHandoff(u);
+                if (string.IsNullOrEmpty(link)) { WriteJson(stream, 400, "{\"ok\":false}"); return; }
+                if (link.Length > 2000) link = link.Substring(0, 2000);
+                form.ReceiveHandoff(link);
                 WriteJson(stream, 200, "{\"ok\":true}");
             }
             else if (msg.Method == "POST" && path == "/api/upload")
@@ -433,20 +432,20 @@ namespace Continuum
             // UniqueFolder; savedName is the folder name.
             string folderName = UniqueFolder(state.InboxDir,
                 "Альбом " + DateTime.Now.ToString("dd.MM.yyyy HH-mm"));
-            string results = Path.Combine(state.InboxDir, folderName);
-            Directory.CreateDirectory(results);
+            string album = Path.Combine(state.InboxDir, folderName);
+            Directory.CreateDirectory(album);
 
             for (int i = 0; i < parts.Count; i++)
             {
                 string name = MainForm.SafeFileName(parts[i].FileName);
-                string dest = Path.Combine(results, name);
+                string dest = Path.Combine(album, name);
                 // Inside the album a clash gets the part's one-based position, so a second part
                 // also named a.jpg becomes a-2.jpg.
                 if (File.Exists(dest))
                 {
                     string stem = Path.GetFileNameWithoutExtension(name);
                     string ext = Path.GetExtension(name);
-                    dest = Path.Combine(results, stem + "-" + (i + 1) + ext);
+                    dest = Path.Combine(album, stem + "-" + (i + 1) + ext);
                 }
                 File.Move(parts[i].TempPath, dest);
             }
@@ -536,7 +535,7 @@ namespace Continuum
             // открываются встроенно, прочие файлы всегда уходят как вложение.
             string dl = msg.QueryValue("dl");
             // Anything KindOf calls "file" is always an attachment, whatever dl says.
-            bool attachment = (ContinuumServer.KindOf(full) == "file") || dl == "1" || dl == "true";
+            bool attachment = (KindOf(full) == "file") || dl == "1" || dl == "true";
             // The header name comes from GalleryName and is percent-encoded for the
             // filename*=UTF-8'' form.
             string enc = Uri.EscapeDataString(GalleryName(full, name, converted));
