@@ -479,7 +479,7 @@ namespace Continuum
             g.SmoothingMode = SmoothingMode.AntiAlias;
             string s = Text ?? "";
             TextFormatFlags flags = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding;
-            flags |= Center ? (TextFormatFlags.HorizontalCenter) : (TextFormatFlags)0;
+            flags |= Center ? TextFormatFlags.HorizontalCenter : 0;
             Rectangle bounds = new Rectangle(0, 0, Width, Height);
 
             // Plain text is drawn when the value is revealed, the text is empty, or the control is

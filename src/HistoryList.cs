@@ -384,8 +384,7 @@ namespace Continuum {
             int faceTop = box.Y + tabHeight + Math.Max(2, (int)Math.Round(height * 0.14));
             Rectangle face = new Rectangle(box.X, faceTop, width, box.Bottom - faceTop);
             using (GraphicsPath path = Ui.Round(face, corner)) {
-                using (LinearGradientBrush brush = new LinearGradientBrush(
-                           new Rectangle(face.X, face.Y, face.Width, face.Height), top, bottom, LinearGradientMode.Vertical))
+                using (LinearGradientBrush brush = new LinearGradientBrush(face, top, bottom, LinearGradientMode.Vertical))
                     g.FillPath(brush, path);
 
                 // SetClip intersects with the current clip, so the previous clip is kept and

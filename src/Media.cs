@@ -87,8 +87,7 @@ namespace Continuum
 
         private static string Locate()
         {
-            string own = Path.Combine(FfmpegDir, "ffmpeg.exe");
-            if (File.Exists(own)) return own;
+            if (File.Exists(FfmpegPath)) return FfmpegPath;
             string mine = Path.Combine(new string[]
             {
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -168,14 +167,13 @@ namespace Continuum
                         error = "В архиве ffmpeg не найден ffmpeg.exe.";
                         return false;
                     }
-                    string destination = Path.Combine(FfmpegDir, "ffmpeg.exe");
-                    if (File.Exists(destination)) File.Delete(destination);
-                    target.ExtractToFile(destination, true);
+                    if (File.Exists(FfmpegPath)) File.Delete(FfmpegPath);
+                    target.ExtractToFile(FfmpegPath, true);
                 }
                 lock (Gate)
                 {
                     ffmpegChecked = true;
-                    ffmpegPath = Path.Combine(FfmpegDir, "ffmpeg.exe");
+                    ffmpegPath = FfmpegPath;
                 }
                 return File.Exists(ffmpegPath);
             }
